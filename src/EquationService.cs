@@ -540,7 +540,7 @@ namespace WelteRa
             // With sizes synced, a new equation applies to all configurations at once. Add2 adds
             // it for the active configuration only.
             int result = syncSizes
-                ? swEqnMgr.Add3(appendIdx, equation, false, (int)swInConfigurationOpts_e.swAllConfigurations, null)
+                ? swEqnMgr.Add3(appendIdx, equation, false, (int)swInConfigurationOpts_e.swAllConfiguration, null)
                 : swEqnMgr.Add2(appendIdx, equation, false);
             if (result < 0)
             {
@@ -598,7 +598,7 @@ namespace WelteRa
             if (numConfigs > 1)
             {
                 //when the option cannot be set for all configurations, the text is still written directly
-                if (swEqnMgr.SetEquationAndConfigurationOption(eqIdx, equation, (int)swInConfigurationOpts_e.swAllConfigurations, null) == -1
+                if (swEqnMgr.SetEquationAndConfigurationOption(eqIdx, equation, (int)swInConfigurationOpts_e.swAllConfiguration, null) == -1
                     && !ReplaceEquation(eqIdx, equation))
                 {
                     failedWrites.Add(varName);
@@ -616,7 +616,7 @@ namespace WelteRa
         private bool HoldsOneValue(int eqIdx, int numConfigs)
         {
             // With 1 configuration or none, the equation always counts as holding one value.
-            return numConfigs <= 1 || swEqnMgr.GetConfigurationOption(eqIdx) == (int)swInConfigurationOpts_e.swAllConfigurations;
+            return numConfigs <= 1 || swEqnMgr.GetConfigurationOption(eqIdx) == (int)swInConfigurationOpts_e.swAllConfiguration;
         }
 
         //writes the equation text directly and checks it reads back as written

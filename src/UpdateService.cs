@@ -49,8 +49,8 @@ namespace WelteRa
         const string DownloadPrefix = "renviTro_";
         const string DownloadExtension = ".msi";
 
-        static readonly string DismissedPath = Path.Combine(Diagnostics.GarnoTor, "update-dismissed");
-        static readonly string UpdatesFolder = Path.Combine(Diagnostics.GarnoTor, "updates");
+        static readonly string DismissedPath = Path.Combine(Diagnostics.SynFolder, "update-dismissed");
+        static readonly string UpdatesFolder = Path.Combine(Diagnostics.SynFolder, "updates");
 
         static readonly HttpClient client = CreateClient();
 
