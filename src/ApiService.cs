@@ -11,7 +11,8 @@ namespace WelteRa
     // Service to communicate with the bike API
     public class ApiService
     {
-        const string API_URL = "https://api.bikelink.example";
+        // SYN_API_URL, read once, points the add-in at another server
+        static readonly string API_URL = Environment.GetEnvironmentVariable("SYN_API_URL") ?? "https://api.bikelink.example";
         /// <summary>
         /// One client is shared by every instance and call; per-request headers go on each message
         /// so the shared client's defaults stay untouched.

@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using SolidWorks.Interop.swpublished;
+using SolidWorks.StandIn.Server;
 using Newtonsoft.Json.Linq;
 using SolidWorks.StandIn;
 using Xarial.XCad.Base.Enums;
@@ -9,8 +14,17 @@ using Xarial.XCad.SolidWorks;
 namespace WelteRa.Tests
 {
     // The stand-in host with an open part, whose message boxes are recorded and answered by the test.
-    internal sealed class TestHost
+    internal sealed class TestHost : IDisposable
     {
+        public const int Port = 5391;
+
+        static TestHost()
+        {
+            // read once by the add-in, so set before anything touches it
+            Environment.SetEnvironmentVariable("SYN_API_URL", "http://127.0.0.1:" + Port);
+            Environment.SetEnvironmentVariable("SYN_UPDATE_MANIFEST_URL", "http://127.0.0.1:" + Port + "/cad-plugins/update-info.json");
+        }
+
         public readonly StandInApp App = new StandInApp();
         public readonly List<string> Messages = new List<string>();
         public MessageBoxResult_e Answer = MessageBoxResult_e.Yes;
@@ -42,8 +56,70 @@ namespace WelteRa.Tests
             return new EquationService(app, new Dialog(app));
         }
 
-        public static Bike LoadBike() =>
-            JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bikes.json")))["bikes"][0]["bike"].ToObject<Bike>();
+        public static string DataFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bikes.json");
+
+        public static Bike LoadBike() => JObject.Parse(File.ReadAllText(DataFile))["bikes"][0]["bike"].ToObject<Bike>();
+
+        // the bike server on its own copy of the data file, with a manifest file when one is given
+        public BikeServer Server;
+        public string ServerData;
+        private ISwAddin addIn;
+
+        public BikeServer StartServer(string manifestPath = null)
+        {
+            ServerData = Path.GetTempFileName();
+            File.Copy(DataFile, ServerData, true);
+            Server = new BikeServer(Port, ServerData, manifestPath, TimeSpan.FromHours(1));
+            Server.Start();
+            return Server;
+        }
+
+        public string Passcode => Server.Passcodes["bk-2041"];
+
+        // the add-in loaded as the host loads it
+        public TestHost Load()
+        {
+            addIn = new LinkageSyncSwAddIn();
+            addIn.ConnectToSW(App, 1);
+            return this;
+        }
+
+        // clicks a command and pumps the host's messages until a new message box has been answered
+        public string Click(string title, string passcode = null)
+        {
+            int seen = Messages.Count;
+            var typing = new System.Windows.Forms.Timer { Interval = 50 };
+            typing.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.OfType<PasscodeForm>().FirstOrDefault();
+                if (form == null) return;
+                Descendants(form).OfType<TextBox>().First().Text = passcode;
+                form.DialogResult = DialogResult.OK;
+            };
+            typing.Start();
+            App.Commands.First(command => command.Title == title).Click();
+            typing.Dispose();
+            PumpUntil(() => Messages.Count > seen);
+            return LastMessage;
+        }
+
+        public static void PumpUntil(Func<bool> done)
+        {
+            for (int wait = 0; wait < 500 && !done(); wait++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+        public void Dispose()
+        {
+            addIn?.DisconnectFromSW();
+            Server?.Stop();
+        }
 
         private sealed class BareAddIn : SwAddInEx { }
     }

@@ -43,7 +43,10 @@ namespace SolidWorks.StandIn.Host
             partBar.Controls.Add(Button("Close Part", () => { app.ActivePart = null; ShowPart(); }));
             partBar.Controls.Add(new Label { Text = "Configuration:", AutoSize = true, Margin = new Padding(12, 8, 0, 0) });
             partBar.Controls.Add(configurations);
-            configurations.SelectionChangeCommitted += (s, e) => { app.ActivePart?.ShowConfiguration2((string)configurations.SelectedItem); ShowPart(); };
+            configurations.SelectedIndexChanged += (s, e) =>
+            {
+                if (configurations.SelectedItem is string name && name != app.ActivePart?.ActiveConfig.Name) app.ActivePart?.ShowConfiguration2(name);
+            };
             Controls.Add(partView);
             Controls.Add(partBar);
             Controls.Add(commands);
@@ -97,7 +100,7 @@ namespace SolidWorks.StandIn.Host
                 (MessageBoxButtons)Enum.Parse(typeof(MessageBoxButtons), buttons.ToString(), true),
                 icon == MessageBoxIcon_e.Error ? MessageBoxIcon.Error : icon == MessageBoxIcon_e.Warning ? MessageBoxIcon.Warning
                     : icon == MessageBoxIcon_e.Question ? MessageBoxIcon.Question : MessageBoxIcon.Information);
-            return (MessageBoxResult_e)Enum.Parse(typeof(MessageBoxResult_e), result.ToString());
+            return (MessageBoxResult_e)Enum.Parse(typeof(MessageBoxResult_e), result.ToString(), true);
         }
 
         private void ShowPart()
