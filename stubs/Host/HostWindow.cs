@@ -153,9 +153,8 @@ namespace SolidWorks.StandIn.Host
             this.page = page;
             Text = page.Title;
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            var content = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(8) };
+            ClientSize = new Size(380, 360);
+            var content = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill, Padding = new Padding(8) };
             content.Controls.Add(new Label { Text = page.Message, AutoSize = true, MaximumSize = new Size(360, 0) });
             content.Controls.Add(new Label { Text = page.SelectionLabel, AutoSize = true, Margin = new Padding(0, 8, 0, 0) });
             var choices = new ListBox { Width = 360, Height = 130 };
