@@ -38,7 +38,9 @@ namespace WelteRa
     /// </summary>
     static class UpdateService
     {
-        internal const string ManifestUrl = "https://cdn.kestrel-labs.example/cad-plugins/update-info.json";
+        // SYN_UPDATE_MANIFEST_URL, read once, points the check at another manifest
+        internal static readonly string ManifestUrl = Environment.GetEnvironmentVariable("SYN_UPDATE_MANIFEST_URL")
+            ?? "https://cdn.kestrel-labs.example/cad-plugins/update-info.json";
 
         // Only this host may hold the installer pointer: an installer can be signed as a particular build even when it is the wrong one.
         const string DownloadHost = "cdn.kestrel-labs.example";

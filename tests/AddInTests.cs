@@ -13,7 +13,7 @@ namespace WelteRa.Tests
     public class AddInTests
     {
         [Fact]
-        public void LoadingTheAddInRegistersItsCommandsAndUnloadingEndsTheSession()
+        public void LoadingTheAddInRegistersItsCommandsAndUnloadingEndsTheSession() => TestHost.OnUiThread(() =>
         {
             var host = new TestHost();
             ISwAddin addIn = new LinkageSyncSwAddIn();
@@ -30,7 +30,7 @@ namespace WelteRa.Tests
 
             Assert.False(File.Exists(marker));
             Assert.Empty(host.App.Commands);
-        }
+        });
 
         // the session marker this process writes in the background once the session starts
         internal static string WaitForMarker()

@@ -9,23 +9,25 @@ namespace WelteRa.Tests
 
         public CommandTests()
         {
+            // the add-in is loaded by each test, on the thread that pumps its messages
             host.StartServer();
-            host.Load();
         }
 
         public void Dispose() => host.Dispose();
 
         [Fact]
-        public void LinkBikeShowsTheBikesNameOrRefusesTheCode()
+        public void LinkBikeShowsTheBikesNameOrRefusesTheCode() => TestHost.OnUiThread(() =>
         {
+            host.Load();
             Assert.StartsWith("The passcode was not accepted.", host.Click("Link Bike", "12345678"));
             Assert.StartsWith("The passcode was not accepted.", host.Click("Link Bike", ""));
             Assert.Equal("This part is linked to Ardent Trailhawk 29 2026.", host.Click("Link Bike", host.Passcode));
-        }
+        });
 
         [Fact]
-        public void SyncAllWritesTheBikeIntoOneConfigurationPerSizeAndSyncChangesWritesWhatChanged()
+        public void SyncAllWritesTheBikeIntoOneConfigurationPerSizeAndSyncChangesWritesWhatChanged() => TestHost.OnUiThread(() =>
         {
+            host.Load();
             host.Click("Link Bike", host.Passcode);
 
             Assert.Equal("All bike variables successfully set", host.Click("Sync All"));
@@ -37,11 +39,12 @@ namespace WelteRa.Tests
             host.Part.ShowConfiguration2("M");
             Assert.Equal(435, host.Part.Variables()["syn_stl"]);
             Assert.Equal("Nothing changed since the last sync.", host.Click("Sync Changes"));
-        }
+        });
 
         [Fact]
-        public void BikeOverviewShowsTheLinkedBikeWithoutMovingTheBaseline()
+        public void BikeOverviewShowsTheLinkedBikeWithoutMovingTheBaseline() => TestHost.OnUiThread(() =>
         {
+            host.Load();
             host.Click("Link Bike", host.Passcode);
             host.Click("Sync All");
             File.WriteAllText(host.ServerData, File.ReadAllText(host.ServerData).Replace("\"hta\": [64.5, 64.5, 64.5]", "\"hta\": [64, 64, 64]"));
@@ -51,24 +54,26 @@ namespace WelteRa.Tests
             Assert.StartsWith("Ardent Trailhawk 29 2026\nVersion: 3", overview);
             Assert.Contains("\nRecord: bk-2041\nLink expires: ", overview);
             Assert.Equal("Synced 1 changed values.", host.Click("Sync Changes"));
-        }
+        });
 
         [Fact]
-        public void SyncingBeforeLinkingOrWithNoPartOpenEndsInAMessage()
+        public void SyncingBeforeLinkingOrWithNoPartOpenEndsInAMessage() => TestHost.OnUiThread(() =>
         {
+            host.Load();
             Assert.StartsWith("No bike is linked yet.", host.Click("Sync All"));
             Assert.StartsWith("No bike is linked yet.", host.Click("Sync Changes"));
             host.Click("Link Bike", host.Passcode);
             host.App.ActivePart = null;
             Assert.StartsWith("No part is open.", host.Click("Sync All"));
-        }
+        });
 
         [Fact]
-        public void SyncChangesOnAPartWithoutTheVariablesSaysTheyAreMissing()
+        public void SyncChangesOnAPartWithoutTheVariablesSaysTheyAreMissing() => TestHost.OnUiThread(() =>
         {
+            host.Load();
             host.Click("Link Bike", host.Passcode);
 
             Assert.Equal("Variables are missing. Please sync all data before attempting an update.", host.Click("Sync Changes"));
-        }
+        });
     }
 }

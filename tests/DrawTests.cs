@@ -14,8 +14,8 @@ namespace WelteRa.Tests
 
         public DrawTests()
         {
+            // the add-in is loaded by each test, on the thread that pumps its messages
             host.StartServer();
-            host.Load();
         }
 
         public void Dispose() => host.Dispose();
@@ -23,8 +23,9 @@ namespace WelteRa.Tests
         private void Draw() => host.App.Commands.First(command => command.Title == "Draw Linkage Points").Click();
 
         [Fact]
-        public void ADrawAfterASyncPutsEverySyncedPointOnThePickedPlaneTiedToItsVariables()
+        public void ADrawAfterASyncPutsEverySyncedPointOnThePickedPlaneTiedToItsVariables() => TestHost.OnUiThread(() =>
         {
+            host.Load();
             host.Click("Link Bike", host.Passcode);
             host.Answer = MessageBoxResult_e.No;
             host.Click("Sync All");
@@ -56,11 +57,12 @@ namespace WelteRa.Tests
             host.Part.EditRebuild3();
             Assert.Equal(-250, sketch.Points[3].X * 1000, 3);
             Assert.Equal(bike.points[3, 1], sketch.Points[3].Y * 1000, 3);
-        }
+        });
 
         [Fact]
-        public void ThePageRefusesWhatIsNotAPlaneAndStaysOpenWhenNothingIsPicked()
+        public void ThePageRefusesWhatIsNotAPlaneAndStaysOpenWhenNothingIsPicked() => TestHost.OnUiThread(() =>
         {
+            host.Load();
             PageClosingArg refused = null;
             string reason = null;
             host.App.ShowPage = page =>
@@ -78,11 +80,12 @@ namespace WelteRa.Tests
             Assert.Equal("No sketch plane", refused.ErrorTitle);
             Assert.Empty(host.Part.Sketches);
             Assert.Empty(host.Messages);
-        }
+        });
 
         [Fact]
-        public void ADrawOnAPartWithNoSyncedPointsFailsWithItsTextAndReportsIt()
+        public void ADrawOnAPartWithNoSyncedPointsFailsWithItsTextAndReportsIt() => TestHost.OnUiThread(() =>
         {
+            host.Load();
             host.App.ShowPage = page => page.Close(PageCloseReasons_e.Okay);
 
             Draw();
@@ -95,6 +98,6 @@ namespace WelteRa.Tests
             host.App.ActivePart = null;
             Draw();
             Assert.StartsWith("The document was closed before the sketch plane could be chosen.", host.LastMessage);
-        }
+        });
     }
 }

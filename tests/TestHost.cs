@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -56,6 +58,34 @@ namespace WelteRa.Tests
             return new EquationService(app, new Dialog(app));
         }
 
+        // Mono's WinForms posts the work of every synchronization context to the thread that made the first one,
+        // so whatever loads the add-in runs on that one thread, as in the host
+        private static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+        private static readonly Lazy<Thread> uiThread = new Lazy<Thread>(() =>
+        {
+            var thread = new Thread(() => { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return thread;
+        });
+
+        public static void OnUiThread(Action test)
+        {
+            ExceptionDispatchInfo failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                uiWork.Add(() =>
+                {
+                    try { test(); }
+                    catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
+                    finally { done.Set(); }
+                });
+                _ = uiThread.Value;
+                done.Wait();
+            }
+            failure?.Throw();
+        }
+
         public static string DataFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bikes.json");
 
         public static Bike LoadBike() => JObject.Parse(File.ReadAllText(DataFile))["bikes"][0]["bike"].ToObject<Bike>();
@@ -88,31 +118,43 @@ namespace WelteRa.Tests
         public string Click(string title, string passcode = null)
         {
             int seen = Messages.Count;
-            var typing = new System.Windows.Forms.Timer { Interval = 50 };
-            typing.Tick += (s, e) =>
+            using (WhenOpen<PasscodeForm>(form =>
             {
-                var form = Application.OpenForms.OfType<PasscodeForm>().FirstOrDefault();
-                if (form == null) return;
                 Descendants(form).OfType<TextBox>().First().Text = passcode;
                 form.DialogResult = DialogResult.OK;
-            };
-            typing.Start();
-            App.Commands.First(command => command.Title == title).Click();
-            typing.Dispose();
-            PumpUntil(() => Messages.Count > seen);
+            }))
+            {
+                App.Commands.First(command => command.Title == title).Click();
+                PumpUntil(() => Messages.Count > seen);
+            }
             return LastMessage;
         }
 
-        public static void PumpUntil(Func<bool> done)
+        // answers a modal form from inside its own message loop, once it is open
+        public static IDisposable WhenOpen<TForm>(Action<TForm> answer) where TForm : Form
         {
-            for (int wait = 0; wait < 500 && !done(); wait++)
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault(open => open.Visible);
+                if (form == null) return;
+                timer.Stop();
+                answer(form);
+            };
+            timer.Start();
+            return timer;
+        }
+
+        public static void PumpUntil(Func<bool> done, int rounds = 500)
+        {
+            for (int wait = 0; wait < rounds && !done(); wait++)
             {
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
         }
 
-        static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent) =>
+        public static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
         public void Dispose()
