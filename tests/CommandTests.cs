@@ -68,6 +68,18 @@ namespace WelteRa.Tests
         });
 
         [Fact]
+        public void AnExpiredLinkIsRefusedBeforeAnyQuery() => TestHost.OnUiThread(() =>
+        {
+            host.StartServer(tokenSeconds: 1);
+            host.Load();
+            host.Click("Link Bike", host.Passcode);
+            System.Threading.Thread.Sleep(1200);
+
+            Assert.StartsWith("The link to the bike has expired.", host.Click("Sync All"));
+            Assert.StartsWith("The link to the bike has expired.", host.Click("Bike Overview"));
+        });
+
+        [Fact]
         public void SyncChangesOnAPartWithoutTheVariablesSaysTheyAreMissing() => TestHost.OnUiThread(() =>
         {
             host.Load();

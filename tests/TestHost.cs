@@ -95,11 +95,12 @@ namespace WelteRa.Tests
         public string ServerData;
         private ISwAddin addIn;
 
-        public BikeServer StartServer(string manifestPath = null)
+        public BikeServer StartServer(string manifestPath = null, double tokenSeconds = 3600)
         {
+            Server?.Stop();
             ServerData = Path.GetTempFileName();
             File.Copy(DataFile, ServerData, true);
-            Server = new BikeServer(Port, ServerData, manifestPath, TimeSpan.FromHours(1));
+            Server = new BikeServer(Port, ServerData, manifestPath, TimeSpan.FromSeconds(tokenSeconds));
             Server.Start();
             return Server;
         }
