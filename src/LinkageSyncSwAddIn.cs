@@ -11,7 +11,6 @@ namespace WelteRa
 {
     /// The add-in SOLIDWORKS loads: it starts the session, wires each command to the services and checks for updates.
     [ComVisible(true), Guid("0b6d8e3a-5c2f-4d7e-9a41-7f3c2e8b1d64")]
-    [Title("Linkage Sync")]
     public class LinkageSyncSwAddIn : SwAddInEx
     {
         public const string Version = "1.0.0";

@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Runtime.ExceptionServices;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
-using SolidWorks.Interop.swpublished;
-using SolidWorks.StandIn.Server;
 using Newtonsoft.Json.Linq;
+using SolidWorks.Interop.swpublished;
 using SolidWorks.StandIn;
+using SolidWorks.StandIn.Server;
 using Xarial.XCad.Base.Enums;
 using Xarial.XCad.SolidWorks;
 
@@ -97,7 +97,7 @@ namespace WelteRa.Tests
 
         public BikeServer StartServer(string manifestPath = null, double tokenSeconds = 3600)
         {
-            Server?.Stop();
+            StopServer();
             ServerData = Path.GetTempFileName();
             File.Copy(DataFile, ServerData, true);
             Server = new BikeServer(Port, ServerData, manifestPath, TimeSpan.FromSeconds(tokenSeconds));
@@ -108,11 +108,10 @@ namespace WelteRa.Tests
         public string Passcode => Server.Passcodes["bk-2041"];
 
         // the add-in loaded as the host loads it
-        public TestHost Load()
+        public void Load()
         {
             addIn = new LinkageSyncSwAddIn();
             addIn.ConnectToSW(App, 1);
-            return this;
         }
 
         // clicks a command and pumps the host's messages until a new message box has been answered
@@ -155,13 +154,20 @@ namespace WelteRa.Tests
             }
         }
 
-        public static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent) =>
+        public static IEnumerable<Control> Descendants(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
         public void Dispose()
         {
             addIn?.DisconnectFromSW();
+            addIn = null;
+            StopServer();
+        }
+
+        private void StopServer()
+        {
             Server?.Stop();
+            if (ServerData != null) File.Delete(ServerData);
         }
 
         private sealed class BareAddIn : SwAddInEx { }

@@ -116,16 +116,12 @@ namespace SolidWorks.Interop.sldworks
         SketchPoint CreatePoint(double X, double Y, double Z);
     }
 
-    public interface Sketch
-    {
-        object GetSketchPoints2();
-    }
+    public interface Sketch { }
 
     public interface SketchPoint
     {
         double X { get; set; }
         double Y { get; set; }
-        double Z { get; set; }
         bool Select4(bool Append, SelectData Data);
         object GetID();
     }

@@ -235,7 +235,7 @@ namespace SolidWorks.StandIn
         public SketchPoint CreatePoint(double X, double Y, double Z)
         {
             if (activeSketch == null) return null;
-            var point = new StandInPoint(activeSketch, X, Y) { Z = Z };
+            var point = new StandInPoint(activeSketch, X, Y);
             activeSketch.Points.Add(point);
             needsRebuild = true;
             return point;
@@ -310,7 +310,6 @@ namespace SolidWorks.StandIn
         }
 
         public StandInFeature Plane { get; }
-        public object GetSketchPoints2() => Points.ToArray();
     }
 
     public sealed class StandInPoint : SketchPoint
@@ -326,7 +325,6 @@ namespace SolidWorks.StandIn
 
         public double X { get; set; }
         public double Y { get; set; }
-        public double Z { get; set; }
 
         public bool Select4(bool Append, SelectData Data) => sketch != null && sketch.Part.Select(this, Append);
 

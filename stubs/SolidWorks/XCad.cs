@@ -221,17 +221,14 @@ namespace Xarial.XCad.UI.PropertyPage.Attributes
             PageMessageExpanded expanded = PageMessageExpanded.Expand)
         {
             Text = text;
-            Caption = caption;
         }
 
         public string Text { get; }
-        public string Caption { get; }
     }
 
     public class HelpAttribute : Attribute
     {
-        public HelpAttribute(string helpLink, string whatsNewLink = "") { HelpLink = helpLink; }
-        public string HelpLink { get; }
+        public HelpAttribute(string helpLink, string whatsNewLink = "") { }
     }
 
     public class SelectionBoxOptionsAttribute : Attribute
@@ -239,11 +236,9 @@ namespace Xarial.XCad.UI.PropertyPage.Attributes
         public SelectionBoxOptionsAttribute(Type customFilter, params SelectType_e[] filters)
         {
             CustomFilter = customFilter;
-            Filters = filters;
         }
 
         public Type CustomFilter { get; }
-        public SelectType_e[] Filters { get; }
         public bool Focused { get; set; }
     }
 }
