@@ -43,7 +43,7 @@ namespace WelteRa
 
         private static readonly Lazy<byte[]> setup = Embedded("setupIcon.png");
         private static readonly Lazy<byte[]> download = Embedded("downloadIcon.png");
-        private static readonly Lazy<byte[]> repeat = Embedded("repeatIIcon.png");
+        private static readonly Lazy<byte[]> repeat = Embedded("repeatIcon.png");
         private static readonly Lazy<byte[]> overview = Embedded("overviewIcon.png");
         private static readonly Lazy<byte[]> points = Embedded("pointsIcon.png");
     }
