@@ -218,8 +218,8 @@ namespace WelteRa
                     sent++;
                     SyncLog.Write($"Diagnostics: session {found.Marker.SessionId} ended without unloading the add-in");
                     // The journal's most recent stack can only belong to the newest crashed session, and only to one not already marked as having none.
-                    bool describesThisDocument = found.Marker.SessionId == newestSessionId && !found.Marker.JournalGone;
-                    await Send(BuildCrashReport(found.Marker, describesThisDocument), new ApiService()).ConfigureAwait(false);
+                    bool includeJournal = found.Marker.SessionId == newestSessionId && !found.Marker.JournalGone;
+                    await Send(BuildCrashReport(found.Marker, includeJournal), new ApiService()).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
@@ -244,18 +244,18 @@ namespace WelteRa
             foreach (string path in candidates)
             {
                 if (!File.Exists(path)) continue;
-                SessionMarker concurrent = ReadMarker(path);
-                if (concurrent == null)
+                SessionMarker marker = ReadMarker(path);
+                if (marker == null)
                 {
                     // A marker that cannot be read is deleted so it does not accumulate, but only while no running SOLIDWORKS is attributed to it.
                     if (!IsHeldByRunningSolidworks(path)) File.Delete(path);
                     continue;
                 }
-                if (concurrent.SessionId == id) continue;
+                if (marker.SessionId == id) continue;
                 // Markers of instances that are still open are not crashes and are left to those
                 // instances.
-                if (IsStillRunning(concurrent)) continue;
-                crashed.Add(new CrashedSession { Path = path, Marker = concurrent });
+                if (IsStillRunning(marker)) continue;
+                crashed.Add(new CrashedSession { Path = path, Marker = marker });
             }
             return crashed;
         }
