@@ -2,6 +2,7 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using System;
 using System.IdentityModel.Tokens.Jwt;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
@@ -112,10 +113,7 @@ namespace WelteRa
         {
             try
             {
-                var recordClaim = System.Linq.Enumerable.FirstOrDefault(new JwtSecurityTokenHandler().ReadJwtToken(token).Claims, delegate (System.Security.Claims.Claim claim)
-                {
-                    return claim.Type == "record";
-                });
+                var recordClaim = new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.FirstOrDefault(claim => claim.Type == "record");
                 // A claim that is present but blank is treated the same as a missing one.
                 return string.IsNullOrWhiteSpace(recordClaim?.Value) ? null : recordClaim.Value;
             }

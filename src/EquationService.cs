@@ -60,7 +60,7 @@ namespace WelteRa
                 this.swConfigMgr = this.swModel.ConfigurationManager;
                 return true;
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return false;
             }
